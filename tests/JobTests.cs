@@ -178,10 +178,10 @@ public class JobTests {
             new SettingsStore(folder).Save(new Preferences { Language = "da" });
             Gui.Start(new SettingsStore(folder));
             SettingsWindow window = Gui.Open<SettingsWindow>();
-            Assert.True(window.Controls.Cast<Control>().Any(control => control.Text == "Gem indstillinger"));
+            Assert.Contains("Gem indstillinger", window.Controls.Cast<Control>().Select(control => control.Text));
             Gui.Named<ComboBox>(window, "Language").SelectedIndex = 2;
             Gui.Click(window, "SaveSettings");
-            Assert.True(window.Controls.Cast<Control>().Any(control => control.Text == "Genstart MailPopup for at anvende det valgte sprog."));
+            Assert.Contains("Genstart MailPopup for at anvende det valgte sprog.", window.Controls.Cast<Control>().Select(control => control.Text));
         });
     }
 

@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# Builds MailPopup and its tests, then runs the tests under Mono on a virtual X display.
+# Brings up the stand-ins, builds MailPopup and its tests, then runs the tests under Mono on a
+# virtual X display.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-# Mono's registry lacks the Run key that every Windows profile has.
-mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
+bash stubs/setup.sh
 dotnet build tests/MailPopup.Tests.csproj -c Release -nologo -v quiet
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 log=$(mktemp)

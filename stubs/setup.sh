@@ -1,0 +1,44 @@
+#!/usr/bin/env bash
+# Sets up the stand-ins that MailPopup needs on this machine, and can be run again:
+# - Gmail's IMAP server: Dovecot (stubs/dovecot.conf) on 127.0.0.1:993 with a certificate for
+#   imap.gmail.com from a local CA that Mono trusts, and imap.gmail.com pointed at 127.0.0.1;
+# - the Windows profile's Run key, which Mono's registry lacks.
+# Keys, certificates, logs and mail live in the git-ignored folder stubs/work.
+set -euo pipefail
+cd "$(dirname "$0")"
+work=$PWD/work
+
+need=()
+for package in mono-complete ca-certificates-mono xvfb xauth dovecot-imapd openssl; do
+  dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
+
+mkdir -p "$work"
+if [ ! -f "$work/imap.crt" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=MailPopup stand-in CA" \
+    -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
+    -keyout "$work/ca.key" -out "$work/ca.crt" 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=imap.gmail.com" -keyout "$work/imap.key" -out "$work/imap.csr" 2>/dev/null
+  printf 'subjectAltName=DNS:imap.gmail.com,DNS:localhost\nextendedKeyUsage=serverAuth\n' > "$work/imap.ext"
+  openssl x509 -req -in "$work/imap.csr" -CA "$work/ca.crt" -CAkey "$work/ca.key" -CAcreateserial -days 825 \
+    -extfile "$work/imap.ext" -out "$work/imap.crt" 2>/dev/null
+fi
+cert-sync --quiet --user "$work/ca.crt"
+grep -q '[[:space:]]imap\.gmail\.com$' /etc/hosts || echo '127.0.0.1 imap.gmail.com' >> /etc/hosts
+
+# Dovecot's mail processes run as nobody, which must reach the mail folder.
+install -d -o nobody -g nogroup "$work/mail"
+folder=$work
+while ! runuser -u nobody -- test -x "$work/mail"; do chmod o+x "$folder"; folder=$(dirname "$folder"); done
+sed "s|@WORK@|$work|g" dovecot.conf > "$work/dovecot.conf"
+if [ -f "$work/dovecot/master.pid" ] && kill -0 "$(cat "$work/dovecot/master.pid")" 2>/dev/null; then
+  dovecot -c "$work/dovecot.conf" stop
+  while [ -f "$work/dovecot/master.pid" ]; do sleep 0.2; done
+fi
+dovecot -c "$work/dovecot.conf" </dev/null &>/dev/null
