@@ -2,6 +2,7 @@
 # Sets up the stand-ins that MailPopup needs on this machine, and can be run again:
 # - Gmail's IMAP server: Dovecot (stubs/dovecot.conf) on 127.0.0.1:993 with a certificate for
 #   imap.gmail.com from a local CA that Mono trusts, and imap.gmail.com pointed at 127.0.0.1;
+# - the update server: nginx (stubs/nginx.conf) serving stubs/work/www on https://localhost:8443;
 # - the Windows profile's Run key, which Mono's registry lacks.
 # Keys, certificates, logs and mail live in the git-ignored folder stubs/work.
 set -euo pipefail
@@ -9,7 +10,7 @@ cd "$(dirname "$0")"
 work=$PWD/work
 
 need=()
-for package in mono-complete ca-certificates-mono xvfb xauth dovecot-imapd openssl; do
+for package in mono-complete ca-certificates-mono xvfb xauth dovecot-imapd nginx-light openssl; do
   dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -34,6 +35,7 @@ grep -q '[[:space:]]imap\.gmail\.com$' /etc/hosts || echo '127.0.0.1 imap.gmail.
 
 # Dovecot's mail processes run as nobody, which must reach the mail folder.
 install -d -o nobody -g nogroup "$work/mail"
+mkdir -p "$work/www" "$work/nginx"
 folder=$work
 while ! runuser -u nobody -- test -x "$work/mail"; do chmod o+x "$folder"; folder=$(dirname "$folder"); done
 sed "s|@WORK@|$work|g" dovecot.conf > "$work/dovecot.conf"
@@ -42,3 +44,10 @@ if [ -f "$work/dovecot/master.pid" ] && kill -0 "$(cat "$work/dovecot/master.pid
   while [ -f "$work/dovecot/master.pid" ]; do sleep 0.2; done
 fi
 dovecot -c "$work/dovecot.conf" </dev/null &>/dev/null
+
+sed "s|@WORK@|$work|g" nginx.conf > "$work/nginx.conf"
+if [ -f "$work/nginx/nginx.pid" ] && kill -0 "$(cat "$work/nginx/nginx.pid")" 2>/dev/null; then
+  nginx -c "$work/nginx.conf" -p "$work/nginx" -s stop 2>/dev/null
+  while [ -f "$work/nginx/nginx.pid" ]; do sleep 0.2; done
+fi
+nginx -c "$work/nginx.conf" -p "$work/nginx" </dev/null &>/dev/null

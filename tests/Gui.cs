@@ -116,6 +116,11 @@ static class Gui {
         return (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
     }
 
+    /// <summary>The project's root, four levels above tests/bin/CONFIGURATION/net48.</summary>
+    public static string Root {
+        get { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..")); }
+    }
+
     public static string Folder() {
         string folder = Path.Combine(Path.GetTempPath(), "mailpopup-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);

@@ -17,8 +17,7 @@ public class ImapTests {
 
     /// <summary>Delivers a message the way the README says: stubs/newmail.sh.</summary>
     internal static void Deliver(string user, string from, string subject) {
-        string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        ProcessStartInfo start = new ProcessStartInfo("bash") { UseShellExecute = false, WorkingDirectory = root };
+        ProcessStartInfo start = new ProcessStartInfo("bash") { UseShellExecute = false, WorkingDirectory = Gui.Root };
         start.Arguments = "stubs/newmail.sh " + string.Join(" ", new[] { user, from, subject }.Select(value => "'" + value + "'"));
         using (Process process = Process.Start(start)) { process.WaitForExit(); Assert.Equal(0, process.ExitCode); }
         Thread.Sleep(1100);
