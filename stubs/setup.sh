@@ -22,7 +22,8 @@ mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/
 
 mkdir -p "$work"
 if [ ! -f "$work/imap.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=MailPopup stand-in CA" \
+  # Each CA gets a name of its own, so Mono's store never confuses it with one made before.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=MailPopup stand-in CA $(openssl rand -hex 8)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout "$work/ca.key" -out "$work/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=imap.gmail.com" -keyout "$work/imap.key" -out "$work/imap.csr" 2>/dev/null

@@ -25,12 +25,31 @@ static class Gui {
         thread.Start();
     }
 
+    /// <summary>
+    /// Runs the body on the UI thread. A message box that nothing answers within a few seconds is
+    /// closed, and the test fails with its text.
+    /// </summary>
     public static void Run(Action body) {
         Exception failure = null;
         using (ManualResetEventSlim done = new ManualResetEventSlim()) {
             work.Add(() => {
-                try { body(); } catch (Exception error) { failure = error; }
+                HashSet<Form> seen = new HashSet<Form>();
+                string unanswered = null;
+                System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 3000 };
+                watchdog.Tick += delegate {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Visible && IsMessageBox(form)).ToList()) {
+                        if (seen.Add(box)) continue;
+                        unanswered = Message(box);
+                        box.DialogResult = DialogResult.Cancel;
+                    }
+                };
+                watchdog.Start();
+                try {
+                    body();
+                    if (unanswered != null) throw new InvalidOperationException("Unanswered message box: " + unanswered);
+                } catch (Exception error) { failure = failure ?? error; }
                 finally {
+                    watchdog.Dispose();
                     foreach (MailApplication application in started) { application.ExitThread(); application.Dispose(); }
                     started.Clear();
                     foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
