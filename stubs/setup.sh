@@ -39,16 +39,15 @@ install -d -o nobody -g nogroup "$work/mail"
 mkdir -p "$work/www" "$work/nginx"
 folder=$work
 while ! runuser -u nobody -- test -x "$work/mail"; do chmod o+x "$folder"; folder=$(dirname "$folder"); done
-sed "s|@WORK@|$work|g" dovecot.conf > "$work/dovecot.conf"
-if [ -f "$work/dovecot/master.pid" ] && kill -0 "$(cat "$work/dovecot/master.pid")" 2>/dev/null; then
-  dovecot -c "$work/dovecot.conf" stop
-  while [ -f "$work/dovecot/master.pid" ]; do sleep 0.2; done
-fi
-dovecot -c "$work/dovecot.conf" </dev/null &>/dev/null
-
-sed "s|@WORK@|$work|g" nginx.conf > "$work/nginx.conf"
-if [ -f "$work/nginx/nginx.pid" ] && kill -0 "$(cat "$work/nginx/nginx.pid")" 2>/dev/null; then
-  nginx -c "$work/nginx.conf" -p "$work/nginx" -s stop 2>/dev/null
-  while [ -f "$work/nginx/nginx.pid" ]; do sleep 0.2; done
-fi
-nginx -c "$work/nginx.conf" -p "$work/nginx" </dev/null &>/dev/null
+# Writes a server's config from its template in stubs/ and (re)starts it: NAME PIDFILE COMMAND...
+serve() {
+  local name=$1 pid=$2
+  shift 2
+  sed "s|@WORK@|$work|g" "$name.conf" > "$work/$name.conf"
+  if [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; then
+    while [ -f "$pid" ]; do sleep 0.2; done
+  fi
+  "$@" </dev/null &>/dev/null
+}
+serve dovecot "$work/dovecot/master.pid" dovecot -c "$work/dovecot.conf"
+serve nginx "$work/nginx/nginx.pid" nginx -c "$work/nginx.conf" -p "$work/nginx"

@@ -63,8 +63,8 @@ static class Gui {
     }
 
     /// <summary>Starts the program's application context; the test's end quits it.</summary>
-    public static MailApplication Start(SettingsStore store, bool background = false, Action<string> openBrowser = null) {
-        MailApplication application = new MailApplication(store, background, openBrowser);
+    public static MailApplication Start(SettingsStore store, bool background = false) {
+        MailApplication application = new MailApplication(store, background);
         started.Add(application);
         return application;
     }
@@ -77,11 +77,6 @@ static class Gui {
             Application.DoEvents();
             Thread.Sleep(10);
         }
-    }
-
-    public static void Wait(double seconds) {
-        Stopwatch clock = Stopwatch.StartNew();
-        Until(() => clock.Elapsed.TotalSeconds >= seconds, seconds + 1);
     }
 
     public static T Open<T>() where T : Form {
@@ -112,8 +107,8 @@ static class Gui {
     }
 
     /// <summary>
-    /// Acts on the next window of the given kind from inside its modal loop; messageBox picks
-    /// the message box that the program shows.
+    /// Acts on the next visible window that match picks (IsMessageBox picks a message box), from
+    /// inside its modal loop.
     /// </summary>
     public static void WhenShown(Func<Form, bool> match, Action<Form> act) {
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };

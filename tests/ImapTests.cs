@@ -16,7 +16,7 @@ public class ImapTests {
     }
 
     /// <summary>Delivers a message the way the README says: stubs/newmail.sh.</summary>
-    internal static void Deliver(string user, string from, string subject) {
+    static void Deliver(string user, string from, string subject) {
         ProcessStartInfo start = new ProcessStartInfo("bash") { UseShellExecute = false, WorkingDirectory = Gui.Root };
         start.Arguments = "stubs/newmail.sh " + string.Join(" ", new[] { user, from, subject }.Select(value => "'" + value + "'"));
         using (Process process = Process.Start(start)) { process.WaitForExit(); Assert.Equal(0, process.ExitCode); }

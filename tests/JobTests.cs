@@ -126,8 +126,9 @@ public class JobTests {
             ToastCard card = Gui.Find<ToastCard>(toast, control => true);
             Label sender = Gui.Find<Label>(card, label => label.Text == "Ann");
             MouseEventArgs left = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
-            typeof(Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(sender, new object[] { left });
-            typeof(Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(card, new object[] { left });
+            System.Reflection.MethodInfo click = typeof(Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            click.Invoke(sender, new object[] { left });
+            click.Invoke(card, new object[] { left });
             Assert.Equal(1, opened);
             Assert.True(toast.IsDisposed);
             toast = new ToastWindow("Gmail", new MailNotice { From = "Ann", Subject = "Hello" }, 5, "Open", () => opened++);
