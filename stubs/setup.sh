@@ -4,7 +4,8 @@
 #   imap.gmail.com from a local CA that Mono trusts, and imap.gmail.com pointed at 127.0.0.1;
 # - the update server: nginx (stubs/nginx.conf) serving stubs/work/www on https://localhost:8443;
 # - the Windows profile's Run key, which Mono's registry lacks.
-# Keys, certificates, logs and mail live in the git-ignored folder stubs/work.
+# Keys, certificates, logs and mail live in the git-ignored folder stubs/work; the servers' pid files
+# live in /run/mailpopup, so that a run in any checkout stops the servers that another one started.
 set -euo pipefail
 cd "$(dirname "$0")"
 work=$PWD/work
@@ -36,18 +37,18 @@ grep -q '[[:space:]]imap\.gmail\.com$' /etc/hosts || echo '127.0.0.1 imap.gmail.
 
 # Dovecot's mail processes run as nobody, which must reach the mail folder.
 install -d -o nobody -g nogroup "$work/mail"
-mkdir -p "$work/www" "$work/nginx"
+mkdir -p "$work/www" "$work/nginx" /run/mailpopup
 folder=$work
 while ! runuser -u nobody -- test -x "$work/mail"; do chmod o+x "$folder"; folder=$(dirname "$folder"); done
-# Writes a server's config from its template in stubs/ and (re)starts it: NAME PIDFILE COMMAND...
+# Writes a server's config from its template in stubs/ and (re)starts it: NAME PIDFILE LOG COMMAND...
 serve() {
-  local name=$1 pid=$2
-  shift 2
+  local name=$1 pid=$2 log=$3
+  shift 3
   sed "s|@WORK@|$work|g" "$name.conf" > "$work/$name.conf"
   if [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; then
     while [ -f "$pid" ]; do sleep 0.2; done
   fi
-  "$@" </dev/null &>/dev/null
+  "$@" </dev/null &>/dev/null || { echo "stubs/setup.sh: $name did not start; see $log" >&2; exit 1; }
 }
-serve dovecot "$work/dovecot/master.pid" dovecot -c "$work/dovecot.conf"
-serve nginx "$work/nginx/nginx.pid" nginx -c "$work/nginx.conf" -p "$work/nginx"
+serve dovecot /run/mailpopup/dovecot/master.pid "$work/dovecot.log" dovecot -c "$work/dovecot.conf"
+serve nginx /run/mailpopup/nginx.pid "$work/nginx/error.log" nginx -c "$work/nginx.conf" -p "$work/nginx"
