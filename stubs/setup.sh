@@ -45,7 +45,7 @@ serve() {
   local name=$1 pid=$2 log=$3
   shift 3
   sed "s|@WORK@|$work|g" "$name.conf" > "$work/$name.conf"
-  if [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; then
+  if [ -f "$pid" ] && pkill -F "$pid" "$name" 2>/dev/null; then
     while [ -f "$pid" ]; do sleep 0.2; done
   fi
   "$@" </dev/null &>/dev/null || { echo "stubs/setup.sh: $name did not start; see $log" >&2; exit 1; }
