@@ -118,10 +118,10 @@ sealed class MailApplication : ApplicationContext {
         bool busy = checking || downloading || installing;
         // A staged update counts while no check has finished yet or while it matches the latest
         // release.
-        bool downloadAvailable = stagedUpdate != null && (latest == null || stagedUpdate.Release.Matches(latest));
-        bool installAvailable = latest != null && !downloadAvailable;
-        if (settings != null) settings.SetUpdateStatus(updateMessage, installAvailable, downloadAvailable, !busy && updateFeed != null);
-        if (updateWindow != null) updateWindow.SetUpdateStatus(updateMessage, installAvailable, downloadAvailable, !busy);
+        bool installAvailable = stagedUpdate != null && (latest == null || stagedUpdate.Release.Matches(latest));
+        bool downloadAvailable = latest != null && !installAvailable;
+        if (settings != null) settings.SetUpdateStatus(updateMessage, downloadAvailable, installAvailable, !busy && updateFeed != null);
+        if (updateWindow != null) updateWindow.SetUpdateStatus(updateMessage, downloadAvailable, installAvailable, !busy);
     }
 
     public void CheckForUpdates() {
