@@ -20,8 +20,8 @@ internal sealed class PopupDesigner:Form {
     // Arguments are label, unit, y, minimum, maximum and step. SetValues assigns Value directly,
     // and NumericUpDown throws outside Minimum..Maximum, so any style loaded must fit these
     // ranges.
-    width=Number(L.T("Width"),"px",78,300,640,8);height=Number(L.T("Height"),"px",119,108,210,4);
-    text=Number(L.T("TextSize"),"%",160,85,145,5);radius=Number(L.T("Radius"),"px",201,0,30,1);
+    width=Number(L.T("Width"),"px",78,ToastStyle.MinWidth,ToastStyle.MaxWidth,8);height=Number(L.T("Height"),"px",119,ToastStyle.MinHeight,ToastStyle.MaxHeight,4);
+    text=Number(L.T("TextSize"),"%",160,ToastStyle.MinText,ToastStyle.MaxText,5);radius=Number(L.T("Radius"),"px",201,0,ToastStyle.MaxRadius,1);
     background=Ui.Button("",149,249,121,()=>ChooseColor(background),false);accent=Ui.Button("",149,290,121,()=>ChooseColor(accent),false);
     background.AccessibleName=L.T("BackgroundColor");accent.AccessibleName=L.T("AccentColor");
     canvas=new Panel{Location=new Point(313,78),Size=new Size(527,246),BackColor=Color.FromArgb(224,232,233),AccessibleName=L.T("PopupPreview")};
