@@ -104,24 +104,24 @@ internal sealed class AccountWindow : Form {
         string candidate = user.Text.Trim();
         // Gmail passwords lose every whitespace character, so a paste like "abcd efgh ijkl mnop"
         // still counts as 16. Bridge passwords are only trimmed.
-        string bridgePassword = Proton
+        string newPassword = Proton
             ? password.Text.Trim()
             : new string(password.Text.Where(c => !Char.IsWhiteSpace(c)).ToArray());
         if (candidate.Length == 0) { feedback.Text = L.T("EnterUsername"); return; }
         // An empty password is allowed only when editing, and it keeps the stored secret.
         // Otherwise a Gmail app password must be exactly 16 characters. Six digits most likely
         // means an authenticator code was typed, so that gets its own message.
-        if (!Proton && (bridgePassword.Length > 0 || old == null) && bridgePassword.Length != 16) {
-            feedback.Text = bridgePassword.Length == 6 && bridgePassword.All(Char.IsDigit)
+        if (!Proton && (newPassword.Length > 0 || old == null) && newPassword.Length != 16) {
+            feedback.Text = newPassword.Length == 6 && newPassword.All(Char.IsDigit)
                 ? L.T("AuthenticatorCode")
                 : L.T("GooglePasswordLength");
             return;
         }
         // A bridge account always needs a certificate pin, even when editing keeps the old
         // password.
-        if (Proton && ((old == null && bridgePassword.Length == 0) || String.IsNullOrEmpty(pin))) { feedback.Text = L.T("EnterBridgeSettings"); return; }
+        if (Proton && ((old == null && newPassword.Length == 0) || String.IsNullOrEmpty(pin))) { feedback.Text = L.T("EnterBridgeSettings"); return; }
         MailAccount account = new MailAccount {
-            Proton = Proton, User = candidate, Secret = bridgePassword.Length == 0 ? old.Secret : SettingsStore.Protect(bridgePassword),
+            Proton = Proton, User = candidate, Secret = newPassword.Length == 0 ? old.Secret : SettingsStore.Protect(newPassword),
             Port = (int)port.Value, ImplicitTls = tls.SelectedIndex == 1, CertificatePin = pin
         };
         // Reusing the Id makes the saved account replace the one being edited.

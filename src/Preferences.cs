@@ -104,8 +104,8 @@ internal sealed class SettingsStore {
         byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser);
         return Convert.ToBase64String(data);
     }
-    public static string Unprotect(string password) {
-        byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(password), null, DataProtectionScope.CurrentUser);
+    public static string Unprotect(string secret) {
+        byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(secret), null, DataProtectionScope.CurrentUser);
         return Encoding.UTF8.GetString(data);
     }
     public static void SetStartup(bool enabled, string executable) {
