@@ -40,22 +40,22 @@ internal sealed class InboxWatch {
   }
   internal void Check(Imap connection,Action<MailNotice> notice,CancellationToken stop){
     var inbox=connection.Inbox();
-    uint uidValidity=inbox.Item1,maximumUid=inbox.Item2,first;
+    uint uidValidity=inbox.Item1,nextUid=inbox.Item2,first;
     var saved=store.ReadCheckpoint(account.Id).Split(':');
     // A checkpoint that is missing, malformed, zero or from another UIDVALIDITY is replaced with
-    // the current maximum UID, and nothing is notified. A first run therefore starts from now
+    // the current UIDNEXT, and nothing is notified. A first run therefore starts from now
     // instead of announcing the whole inbox.
     if(saved.Length!=2||!uint.TryParse(saved[0],out first)||first!=uidValidity||!uint.TryParse(saved[1],out first)||first==0){
       stop.ThrowIfCancellationRequested();
-      store.WriteCheckpoint(account.Id,uidValidity,maximumUid);
+      store.WriteCheckpoint(account.Id,uidValidity,nextUid);
       return;
     }
-    while(first<maximumUid){
+    while(first<nextUid){
       stop.ThrowIfCancellationRequested();
       // UIDs are scanned in windows of at most 1000. The ulong arithmetic keeps first+1000 from
-      // wrapping near uint.MaxValue. For example, first=5 and maximum=2500 gives limit 1005 and a
+      // wrapping near uint.MaxValue. For example, first=5 and nextUid=2500 gives limit 1005 and a
       // search of 5..1004.
-      var limit=(uint)Math.Min((ulong)maximumUid,first+1000UL);
+      var limit=(uint)Math.Min((ulong)nextUid,first+1000UL);
       var ids=connection.Search(first,limit-1);
       for(var i=0;i<ids.Count;i+=20){
         var batch=ids.Skip(i).Take(20).ToList();
