@@ -431,8 +431,8 @@ sealed class MailApplication : ApplicationContext {
     void ShowNext() {
         // Only one popup is shown at a time; closing it calls ShowNext for the next queued notice.
         while (!exiting && toast == null && notices.Count > 0) {
-            PendingNotice message = notices.Dequeue();
-            if (HasAccount(message.AccountId)) ShowToast(message.Proton, message.Message, preferences.Seconds, false, message.AccountId);
+            PendingNotice pending = notices.Dequeue();
+            if (HasAccount(pending.AccountId)) ShowToast(pending.Proton, pending.Message, preferences.Seconds, false, pending.AccountId);
         }
     }
 
@@ -478,7 +478,7 @@ sealed class MailApplication : ApplicationContext {
         stopUpdates.Cancel();
         tray.Visible = false;
         // The keys are copied because Stop removes entries from watches while the loop runs.
-        foreach (string account in watches.Keys.ToArray()) Stop(account);
+        foreach (string id in watches.Keys.ToArray()) Stop(id);
         if (toast != null) toast.Close();
         if (designer != null) designer.Close();
         if (updateWindow != null) updateWindow.Close();
