@@ -171,8 +171,7 @@ sealed class MailApplication : ApplicationContext {
         announced = latest.Version;
         // Only one announcement window exists at a time; a newer version replaces it.
         if (updateWindow != null) updateWindow.Close();
-        updateWindow = new UpdateWindow(latest.Version, icon,
-            new Action(DownloadUpdate), new Action<IWin32Window>(InstallUpdate));
+        updateWindow = new UpdateWindow(latest.Version, icon, DownloadUpdate, InstallUpdate);
         updateWindow.FormClosed += delegate { updateWindow = null; };
         RefreshUpdate();
         updateWindow.Show();

@@ -168,8 +168,7 @@ sealed class Imap : IDisposable {
         Command("UID SEARCH UID " + first + ":" + last, L.T("SearchFailed"), delegate(string response, byte[] bytes) {
             if (!response.Equals("* SEARCH", StringComparison.OrdinalIgnoreCase) && !response.StartsWith("* SEARCH ", StringComparison.OrdinalIgnoreCase)) return;
             received = true;
-            string[] ids = response.Substring(8).Split(' ');
-            foreach (string token in ids) {
+            foreach (string token in response.Substring(8).Split(' ')) {
                 uint id;
                 if (uint.TryParse(token, out id) && id >= first && id <= last) result.Add(id);
             }

@@ -190,9 +190,8 @@ internal sealed class SettingsWindow : Form
     {
         var account = Selected;
         edit.Enabled = remove.Enabled = account != null;
-        string text = account == null ? L.T(MailAccount.BridgeEnabled ? "NoAccountsWithBridge" : "NoAccounts") :
+        status.Text = account == null ? L.T(MailAccount.BridgeEnabled ? "NoAccountsWithBridge" : "NoAccounts") :
             app.Status(account);
-        status.Text = text;
     }
 
     void RefreshAccounts(string selectedId)
